@@ -243,3 +243,56 @@ namespace E36Scan
         private static string Or(string s, string f) { return string.IsNullOrEmpty(s) ? f : s; }
     }
 }
+
+namespace E36Scan
+{
+    /// <summary>
+    /// One identified control unit. PartNo, Supplier and Date are read from Ident and give ""
+    /// where the unit did not tell them.
+    /// </summary>
+    public sealed class FoundEcu
+    {
+        public string Group = "", Name = "", Sgbd = "", Address = "", Method = "";
+        public Dictionary<string, string> Ident =
+            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
+        public string PartNo { get { return Value("ID_BMW_NR"); } }
+
+        // Herstellername, sonst Herstellernummer.
+        public string Supplier
+        {
+            get { string t = Value("ID_LIEF_TEXT"); return t.Length > 0 ? t : Value("ID_LIEF_NR"); }
+        }
+
+        // Fertigungsdatum, sonst Kalenderwoche/Jahr.
+        public string Date
+        {
+            get
+            {
+                string d = Value("ID_DATUM"), kw = Value("ID_DATUM_KW"), y = Value("ID_DATUM_JAHR");
+                if (d.Length > 0) return d;
+                return kw.Length > 0 && y.Length > 0 ? kw + "/" + y : "";
+            }
+        }
+
+        private string Value(string key) { return SystemCheck.Get(Ident, key); }
+    }
+
+    /// <summary>
+    /// Progress of a scan. LogOnly lines go to the log but leave the status line alone, and Found
+    /// is set only on the event of a new find.
+    /// </summary>
+    public sealed class ScanEvent
+    {
+        public int Done, Total;
+        public string Text = "";
+        public bool LogOnly;
+        public FoundEcu Found;
+    }
+
+    /// <summary>Interface or COM port failed; ends the whole scan.</summary>
+    public sealed class AdapterException : Exception
+    {
+        public AdapterException(string message) : base(message) { }
+    }
+}
