@@ -133,15 +133,11 @@ void apiJob(uint32_t handle, const char *ecu, const char *job, const char *para,
         while (isspace((unsigned char)*p)) p++;
         if (*p == '#' || *p == 0) continue;
         if (strncasecmp(p, "DELAY ", 6) == 0) { delay = atoi(p + 6); continue; }
-        size_t el = strcspn(p, " \t");
-        if (matched || el != strlen(ecu) || strncasecmp(p, ecu, el) != 0) continue;
-        char *j = p + el;
-        while (*j == ' ' || *j == '\t') j++;
-        size_t jl = strcspn(j, " \t");
-        if (jl != strlen(job) || strncasecmp(j, job, jl) != 0) continue;
-        char *answer = j + jl;
-        while (*answer == ' ' || *answer == '\t') answer++;
-        snprintf(line, sizeof line, "%s", answer);
+        char e[64], j[64];
+        int n = 0;
+        if (matched || sscanf(p, "%63s %63s %n", e, j, &n) < 2 || strcasecmp(e, ecu) || strcasecmp(j, job))
+            continue;
+        snprintf(line, sizeof line, "%s", p + n);
         matched = 1;
     }
     if (f) fclose(f);

@@ -8,6 +8,7 @@
  * user32: SendMessage does nothing and returns 0 (MainForm.SetCue sets cue banners with it).
  */
 #include <dlfcn.h>
+#include <iconv.h>
 #include <stdint.h>
 #include <string.h>
 
@@ -15,23 +16,15 @@
 void *LoadLibraryEx(const uint16_t *path, void *file, uint32_t flags)
 {
     char buf[4096];
-    size_t n = 0;
+    size_t len = 0;
     (void)file; (void)flags;
-    for (; *path && n + 4 < sizeof buf; path++) {
-        uint32_t c = *path;
-        if (c >= 0xD800 && c < 0xDC00 && path[1] >= 0xDC00 && path[1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (*++path - 0xDC00);
-        if (c < 0x80) buf[n++] = (char)c;
-        else if (c < 0x800) { buf[n++] = (char)(0xC0 | c >> 6); buf[n++] = (char)(0x80 | (c & 0x3F)); }
-        else if (c < 0x10000) {
-            buf[n++] = (char)(0xE0 | c >> 12); buf[n++] = (char)(0x80 | (c >> 6 & 0x3F));
-            buf[n++] = (char)(0x80 | (c & 0x3F));
-        } else {
-            buf[n++] = (char)(0xF0 | c >> 18); buf[n++] = (char)(0x80 | (c >> 12 & 0x3F));
-            buf[n++] = (char)(0x80 | (c >> 6 & 0x3F)); buf[n++] = (char)(0x80 | (c & 0x3F));
-        }
-    }
-    buf[n] = 0;
+    while (path[len]) len++;
+    char *in = (char *)path, *out = buf;
+    size_t inleft = len * 2, outleft = sizeof buf - 1;
+    iconv_t cd = iconv_open("UTF-8", "UTF-16LE");
+    iconv(cd, &in, &inleft, &out, &outleft);
+    iconv_close(cd);
+    *out = 0;
     return dlopen(buf, RTLD_NOW | RTLD_LOCAL);
 }
 

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace E36Scan.Tests
