@@ -95,24 +95,31 @@ namespace E36Scan.Tests
         }
 
         [Fact]
-        public void MainForm_ShowsTheSystemCheck()
+        public void MainForm_ShowsTheSystemCheckAndTheLamps()
         {
-            string bin = Ediabas(Config("<appSettings><add key=\"Interface\" value=\"STD:OBD\" /></appSettings>"));
-            string[] names = WithPath(bin, () =>
+            string bin = Ediabas(Config("<appSettings><add key=\"Interface\" value=\"STD:OBD\" /><add key=\"ObdComPort\" value=\"COM9\" /></appSettings>"));
+            File.WriteAllText(Path.Combine(bin, "car.txt"), "UTILITY STATUS_UBATT VARIANTE=UTILITY|STAT_UBATT=11800\n" +
+                "UTILITY STATUS_ZUENDUNG VARIANTE=UTILITY|STAT_ZUENDUNG=0\n");
+            File.WriteAllText(Path.Combine(TestCar.EcuOf(bin), "utility.prg"), "");
+            var (names, batt, ign, log) = WithPath(bin, () =>
             {
                 using (var form = new MainForm())
                 {
-                    var list = (ListView)typeof(MainForm).GetField("_system",
-                        BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                    T Field<T>(string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
                     form.Show();
-                    for (int i = 0; i < 500 && list.Items.Count == 0; i++) { Application.DoEvents(); Thread.Sleep(20); }
+                    // Der erste Status wird erst nach der Systemprüfung gelesen.
+                    for (int i = 0; i < 500 && Field<Label>("_lampText").Text == "noch nicht geprüft"; i++) { Application.DoEvents(); Thread.Sleep(20); }
+                    var result = (Field<ListView>("_system").Items.Cast<ListViewItem>().Select(l => l.Text + ": " + l.SubItems[1].Text).ToArray(),
+                        Field<Lamp>("_batt").On, Field<Lamp>("_ign").On, Field<TextBox>("_log").Text);
                     form.Close();
-                    return list.Items.Cast<ListViewItem>().Select(l => l.Text + ": " + l.SubItems[1].Text).ToArray();
+                    return result;
                 }
             });
             Assert.Equal(6, names.Length);
             Assert.StartsWith("EDIABAS: " + bin, names[0]);
-            Assert.Equal("EdiabasLib.config: Interface STD:OBD, Port ?", names[3]);
+            Assert.Equal("EdiabasLib.config: Interface STD:OBD, Port COM9", names[3]);
+            Assert.Equal(((bool?)true, (bool?)false), (batt, ign));
+            Assert.Contains("Batterie: an, Zündung: aus", log);
         }
     }
 }
