@@ -23,9 +23,9 @@ namespace E36Scan.Tests
             return path;
         }
 
-        static string Ediabas(string config)
+        static string Ediabas(string config, string car = "")
         {
-            string bin = TestCar.Make("", "ms410.prg", "kombi36.prg", "d_0012.grp");
+            string bin = TestCar.Make(car, "ms410.prg", "kombi36.prg", "d_0012.grp");
             File.WriteAllText(Path.Combine(bin, "EdiabasLib.config"), config);
             return bin;
         }
@@ -97,9 +97,8 @@ namespace E36Scan.Tests
         [Fact]
         public void MainForm_ShowsTheSystemCheckAndTheLamps()
         {
-            string bin = Ediabas(Config("<appSettings><add key=\"Interface\" value=\"STD:OBD\" /><add key=\"ObdComPort\" value=\"COM9\" /></appSettings>"));
-            File.WriteAllText(Path.Combine(bin, "car.txt"), "UTILITY STATUS_UBATT VARIANTE=UTILITY|STAT_UBATT=11800\n" +
-                "UTILITY STATUS_ZUENDUNG VARIANTE=UTILITY|STAT_ZUENDUNG=0\n");
+            string bin = Ediabas(Config("<appSettings><add key=\"Interface\" value=\"STD:OBD\" /><add key=\"ObdComPort\" value=\"COM9\" /></appSettings>"),
+                "UTILITY STATUS_UBATT VARIANTE=UTILITY|STAT_UBATT=11800\nUTILITY STATUS_ZUENDUNG VARIANTE=UTILITY|STAT_ZUENDUNG=0\n");
             File.WriteAllText(Path.Combine(TestCar.EcuOf(bin), "utility.prg"), "");
             var (names, batt, ign, log) = WithPath(bin, () =>
             {
