@@ -229,9 +229,10 @@ namespace E36Scan
             // the binary can be searched directly.
             string ascii = System.Text.Encoding.GetEncoding(28591).GetString(bytes);
             // UTF-16 text can start at an even or an odd byte offset, so the bytes are decoded
-            // twice, the second time shifted by one byte, and both results are searched.
+            // twice, the second time shifted by one byte, and both results are searched; an empty
+            // file has no shifted part.
             string unicode = System.Text.Encoding.Unicode.GetString(bytes) +
-                             System.Text.Encoding.Unicode.GetString(bytes, 1, bytes.Length - 1);
+                             (bytes.Length > 0 ? System.Text.Encoding.Unicode.GetString(bytes, 1, bytes.Length - 1) : "");
             bool ours = ascii.Contains("EdiabasLib") || unicode.Contains("EdiabasLib");
             // The DLL counts as known if its hash is listed or either of two marker strings
             // appears in any decoding; ours only needs the library name.

@@ -58,6 +58,10 @@ namespace E36Scan.Tests
             Assert.StartsWith("Original-DLL von BMW", Item(si, "api32.dll").Item1);
             Assert.Equal(("Interface ADS, Port COM2", Level.Ok), Item(si, "EdiabasLib.config"));
             Assert.Equal("Windows", si.Items.Last().Name);
+
+            // Eine leere api32.dll (abgebrochenes Kopieren) wird als Prüfpunkt gemeldet.
+            File.WriteAllBytes(si.Api32Path, new byte[0]);
+            Assert.Equal(Level.Warn, Item(WithPath(bin, SystemCheck.Run), "api32.dll").Item2);
         }
 
         [Fact]
