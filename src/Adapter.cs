@@ -138,7 +138,7 @@ namespace E36Scan
         {
             IntPtr p = GetProcAddress(_dll, "___apiCheckVersion@8");
             if (p == IntPtr.Zero) return "";
-            CheckVersionFn fn = (CheckVersionFn)(object)Marshal.GetDelegateForFunctionPointer(p, typeof(CheckVersionFn));
+            CheckVersionFn fn = (CheckVersionFn)Marshal.GetDelegateForFunctionPointer(p, typeof(CheckVersionFn));
             byte[] buf = new byte[256];
             fn(1792, buf);
             return Z(buf);

@@ -668,8 +668,8 @@ namespace E36Scan
         {
             if (_api == null) { Warn("Die api32.dll ist nicht geladen. Siehe Meldungen im Protokoll."); return; }
 
-            var ports = _port.SelectedItem as ComPortInfo;
-            if (ports == null) { Warn("Bitte einen COM-Port wählen."); return; }
+            var port = _port.SelectedItem as ComPortInfo;
+            if (port == null) { Warn("Bitte einen COM-Port wählen."); return; }
             if (_vehicle.SelectedIndex <= 0) { Warn("Bitte das Fahrzeug auswählen."); return; }
             if (_year.SelectedIndex <= 0) { Warn("Bitte das Baujahr auswählen."); return; }
             if (_adapter.Text.Trim().Length == 0)
@@ -677,7 +677,7 @@ namespace E36Scan
 
             // A selected port that differs from the config is saved first, and the scan is
             // abandoned if saving fails.
-            if (!ports.Port.Equals(ConfiguredPort(), StringComparison.OrdinalIgnoreCase))
+            if (!port.Port.Equals(ConfiguredPort(), StringComparison.OrdinalIgnoreCase))
                 if (!SavePort(true)) return;
 
             // INPA belegt den COM-Port exklusiv.
@@ -688,9 +688,9 @@ namespace E36Scan
                 return;
             }
 
-            if (ports.LatencyMs != null && ports.LatencyMs > 1)
+            if (port.LatencyMs != null && port.LatencyMs > 1)
             {
-                if (MessageBox.Show(this, "Die Latenz des USB-Adapters (" + ports.Port + ") steht auf " + ports.LatencyMs + " ms. " +
+                if (MessageBox.Show(this, "Die Latenz des USB-Adapters (" + port.Port + ") steht auf " + port.LatencyMs + " ms. " +
                         "Empfohlen ist 1 ms, sonst wird z. B. die DME 1.7 oft nicht gefunden.\n\n" +
                         "So stellst du sie um: Geräte-Manager → Anschlüsse (COM & LPT) → USB Serial Port → " +
                         "Eigenschaften → Anschlusseinstellungen → Erweitert → Latency Timer (msec) auf 1. " +
@@ -710,7 +710,7 @@ namespace E36Scan
             // _scanning is set before the timer stops, so a tick already on its way is dropped by
             // QueueStatus.
             _scanning = true;
-            _scanPort = ports;
+            _scanPort = port;
             _openCard.Enabled = false;
             _statusTimer.Stop();
             SetInputs(false);
@@ -725,7 +725,7 @@ namespace E36Scan
             _logPath.Text = SystemCheck.Anon(_scanLog.Path);
             // Must run here on the UI thread, because it reads the input controls before the job
             // is queued.
-            WriteHeader(ports);
+            WriteHeader(port);
 
             // Copied to a local so the job does not read _si from the worker.
             string ecuPath = _si.EcuPath;
@@ -938,7 +938,7 @@ namespace E36Scan
             // space-separated word is appended, so "Version A B" adds " A". Control units are
             // sorted by their position in Catalog.Groups, with unknown groups as 99 placed last,
             // then by address as text.
-            CardData data = new CardData
+            return new CardData
             {
                 Vehicle = _vehicle.SelectedItem as string ?? "",
                 Year = _year.SelectedIndex > 0 ? _year.SelectedItem as string : "",
@@ -958,7 +958,6 @@ namespace E36Scan
                 Ecus = found.OrderBy(e => Array.IndexOf(Catalog.Groups, e.Group) < 0 ? 99 : Array.IndexOf(Catalog.Groups, e.Group))
                             .ThenBy(e => e.Address).ToList()
             };
-            return data;
         }
 
         /// <summary>
