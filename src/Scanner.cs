@@ -111,7 +111,7 @@ namespace E36Scan
                 // A catalog entry, if one exists, supplies group and name; otherwise the unit goes
                 // under "Weitere" with a name built from its address.
                 var entry = Catalog.Find(catalog, variant);
-                var f1 = new FoundEcu
+                var ecu = new FoundEcu
                 {
                     Group = entry?.Group ?? "Weitere",
                     Name = entry?.Name ?? "Steuergerät 0x" + address,
@@ -120,11 +120,11 @@ namespace E36Scan
                     Method = "Gruppenerkennung",
                     Ident = ident
                 };
-                found.Add(f1);
+                found.Add(ecu);
                 done++;
                 report(new ScanEvent { Done = done, Total = total,
-                    Text = "Gefunden: " + f1.Name + " (" + variant + ") an 0x" + address,
-                    Found = f1 });
+                    Text = "Gefunden: " + ecu.Name + " (" + variant + ") an 0x" + address,
+                    Found = ecu });
             }
 
             // 2. Namentlich bekannte Steuergeräte, deren Adresse nicht in der Gruppendatei stand

@@ -174,10 +174,10 @@ namespace E36Scan
                 si.InpaVersion = FileVersion(Path.Combine(si.InpaBin, "INPALOAD.exe"));
                 // Versions beginning with 5 or 6 count as Ok; for example "5.0.2" is Ok, while
                 // "4.7" or an empty version gives Warn.
-                bool is5 = si.InpaVersion.StartsWith("5", StringComparison.Ordinal) ||
+                bool supportedVersion = si.InpaVersion.StartsWith("5", StringComparison.Ordinal) ||
                            si.InpaVersion.StartsWith("6", StringComparison.Ordinal);
                 si.Items.Add(new CheckItem("INPA", Anon(si.InpaBin) + ", Version " +
-                    Or(si.InpaVersion, "unbekannt"), is5 ? Level.Ok : Level.Warn));
+                    Or(si.InpaVersion, "unbekannt"), supportedVersion ? Level.Ok : Level.Warn));
             }
 
             si.Items.Add(new CheckItem("Windows", WindowsText(), Level.Info));
@@ -233,9 +233,9 @@ namespace E36Scan
             // file has no shifted part.
             string unicode = System.Text.Encoding.Unicode.GetString(bytes) +
                              (bytes.Length > 0 ? System.Text.Encoding.Unicode.GetString(bytes, 1, bytes.Length - 1) : "");
-            bool ours = ascii.Contains("EdiabasLib") || unicode.Contains("EdiabasLib");
+            bool ediabasLibBased = ascii.Contains("EdiabasLib") || unicode.Contains("EdiabasLib");
             // The DLL counts as known if its hash is listed or either of two marker strings
-            // appears in any decoding; ours only needs the library name.
+            // appears in any decoding; ediabasLibBased only needs the library name.
             bool known = KnownBuilds.ContainsKey(si.Api32Sha256) ||
                          unicode.Contains("bridanex.de") || ascii.Contains("bridanex.de") ||
                          ascii.Contains("Api32Core") || unicode.Contains("Api32Core");
@@ -243,7 +243,7 @@ namespace E36Scan
             // Size in mebibytes: 2,621,440 bytes gives 2.5, shown as "2.5 MB".
             double mb = bytes.Length / 1048576.0;
 
-            // Known takes precedence over ours, and only known sets Api32IsOurs.
+            // Known takes precedence over ediabasLibBased, and only known sets Api32IsOurs.
             if (known)
             {
                 si.Api32IsOurs = true;
@@ -253,7 +253,7 @@ namespace E36Scan
                 what = KnownBuilds.TryGetValue(si.Api32Sha256, out label) ? label : "Build nicht in der Liste";
                 si.Api32Kind = string.Format("Ersatz-DLL inpa-win11 von bridanex.de ({0:0.0} MB, {1})", mb, what);
             }
-            else if (ours)
+            else if (ediabasLibBased)
             {
                 si.Api32Kind = string.Format("EdiabasLib-basierte DLL, aber nicht die von bridanex.de ({0:0.0} MB)", mb);
             }
