@@ -175,7 +175,7 @@ namespace E36Scan
                 // Versions beginning with 5 or 6 count as Ok; for example "5.0.2" is Ok, while
                 // "4.7" or an empty version gives Warn.
                 bool supportedVersion = si.InpaVersion.StartsWith("5", StringComparison.Ordinal) ||
-                           si.InpaVersion.StartsWith("6", StringComparison.Ordinal);
+                                        si.InpaVersion.StartsWith("6", StringComparison.Ordinal);
                 si.Items.Add(new CheckItem("INPA", Anon(si.InpaBin) + ", Version " +
                     Or(si.InpaVersion, "unbekannt"), supportedVersion ? Level.Ok : Level.Warn));
             }
